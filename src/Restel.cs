@@ -21,7 +21,7 @@ namespace HotelSources
         public static string _userName = string.Empty;
         public static string _password = string.Empty;
         public static string _Branch = string.Empty;
-        public static string HotelActionURL = "http://xml.hotelresb2b.com/xml/listen_xml.jsp?";
+        public static string HotelActionURL = ConfigurationManager.AppSettings["HotelActionURL"] ?? "http://xml.hotelresb2b.com/xml/listen_xml.jsp?";
         HotelSearchRQ _searchRequest;
         string traceid = string.Empty;
         decimal ConversionRate = 1;
@@ -1236,7 +1236,6 @@ namespace HotelSources
         {
             try
             {
-                HotelActionURL = "http://xml.hotelresb2b.com/xml/listen_xml.jsp?";
                 pRequest="xml="+HttpUtility.UrlEncode(pRequest);
                 string myURLEnCode = "codigousu=" + _userName + "&clausu=" + _password + "&afiliacio=" + _Branch.Split('^')[0] + "&secacc=" + _Branch.Split('^')[1];
                 HttpWebRequest myReq = (HttpWebRequest)WebRequest.Create(HotelActionURL + myURLEnCode + "&" + pRequest);
