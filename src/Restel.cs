@@ -312,7 +312,7 @@ namespace HotelSources
 
                                         if (!string.IsNullOrEmpty(_searchRequest.Request.MealType))
                                         {
-                                            if (_searchRequest.Request.MealType.ToUpper().Replace("&", "AND").Contains(getMealType(r.Cod.ToUpper())))
+                                            if (_searchRequest.Request.MealType.ToUpper().Replace("&", "AND").Contains(MapHotelBoardBasis.GetMappedBoardBasis(getMealType(r.Cod))))
                                                 filterRooms.Add(reg);
                                         }
                                         else
@@ -344,9 +344,9 @@ namespace HotelSources
                             }
                             if (RoomOccupancy.Length == 2)
                             {
-                                var result1 = from dt1 in SeparateRoomList[0].AsEnumerable()
+                                var result1 = (from dt1 in SeparateRoomList[0].AsEnumerable()
                                               from dt2 in SeparateRoomList[1].AsEnumerable()
-                                              select new { dt1, dt2 };
+                                              select new { dt1, dt2 }).ToList();
                                 SeparateRoomList.Clear(); //Previous data clear
                                 foreach (var item in result1)
                                 {
@@ -359,10 +359,10 @@ namespace HotelSources
 
                             if (RoomOccupancy.Length == 3)
                             {
-                                var result1 = from dt1 in SeparateRoomList[0].AsEnumerable()
+                                var result1 = (from dt1 in SeparateRoomList[0].AsEnumerable()
                                               from dt2 in SeparateRoomList[1].AsEnumerable()
                                               from dt3 in SeparateRoomList[2].AsEnumerable()
-                                              select new { dt1, dt2, dt3 };
+                                              select new { dt1, dt2, dt3 }).ToList();
 
                                 SeparateRoomList.Clear(); //Previous data clear
 
@@ -603,7 +603,7 @@ namespace HotelSources
 
                         if (!string.IsNullOrEmpty(meal))
                         {
-                            if (meal.ToUpper().Replace("&", "AND").Contains(getMealType(r.Cod.ToUpper())))
+                            if (meal.ToUpper().Replace("&", "AND").Contains(MapHotelBoardBasis.GetMappedBoardBasis(getMealType(r.Cod))))
                                 filterRooms.Add(reg);
                         }
                         else
@@ -635,9 +635,9 @@ namespace HotelSources
             }
             if (RoomOccupancy.Length == 2)
             {
-                var result1 = from dt1 in SeparateRoomList[0].AsEnumerable()
+                var result1 = (from dt1 in SeparateRoomList[0].AsEnumerable()
                               from dt2 in SeparateRoomList[1].AsEnumerable()
-                              select new { dt1, dt2 };
+                              select new { dt1, dt2 }).ToList();
                 SeparateRoomList.Clear(); //Previous data clear
                 foreach (var item in result1)
                 {
@@ -650,10 +650,10 @@ namespace HotelSources
 
             if (RoomOccupancy.Length == 3)
             {
-                var result1 = from dt1 in SeparateRoomList[0].AsEnumerable()
+                var result1 = (from dt1 in SeparateRoomList[0].AsEnumerable()
                               from dt2 in SeparateRoomList[1].AsEnumerable()
                               from dt3 in SeparateRoomList[2].AsEnumerable()
-                              select new { dt1, dt2, dt3 };
+                              select new { dt1, dt2, dt3 }).ToList();
 
                 SeparateRoomList.Clear(); //Previous data clear
 
