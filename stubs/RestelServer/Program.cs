@@ -58,28 +58,27 @@ namespace RestelServer
         {
             while (listener.IsListening)
             {
-                HttpListenerContext context;
                 try
                 {
-                    context = listener.GetContext();
+                    HttpListenerContext context = listener.GetContext();
+                    string reply;
+                    try
+                    {
+                        reply = Answer(XElement.Parse(HttpUtility.ParseQueryString(context.Request.Url.Query)["xml"]));
+                    }
+                    catch (Exception ex)
+                    {
+                        reply = Error("0", ex.Message);
+                    }
+                    byte[] body = Encoding.Latin1.GetBytes(reply);
+                    context.Response.ContentType = "text/xml; charset=ISO-8859-1";
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
                 }
                 catch (Exception)
                 {
-                    return;
+                    // a request that could not be read or answered: the next one is still served
                 }
-                string reply;
-                try
-                {
-                    reply = Answer(XElement.Parse(HttpUtility.ParseQueryString(context.Request.Url.Query)["xml"]));
-                }
-                catch (Exception ex)
-                {
-                    reply = Error("0", ex.Message);
-                }
-                byte[] body = Encoding.Latin1.GetBytes(reply);
-                context.Response.ContentType = "text/xml; charset=ISO-8859-1";
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
             }
         }
 
