@@ -155,11 +155,11 @@ namespace RestelServer
                     h.Elements("habitacion").Select(hab => new XElement("hab", new XAttribute("cod", (string)hab.Attribute("codigo")), new XAttribute("desc", (string)hab.Attribute("descripcion")),
                         hab.Elements("regimen").Select(reg =>
                         {
-                            decimal price = decimal.Parse((string)reg.Attribute("precio"), CultureInfo.InvariantCulture) * nights * a.Rooms;
+                            string price = (decimal.Parse((string)reg.Attribute("precio"), CultureInfo.InvariantCulture) * nights * a.Rooms).ToString("0.00", CultureInfo.InvariantCulture);
                             string lin = string.Join("#", (string)h.Attribute("codigo"), a.Rooms, (string)hab.Attribute("codigo"), (string)reg.Attribute("codigo"),
-                                checkIn.ToString("yyyyMMdd"), checkOut.ToString("yyyyMMdd"), a.Paxes, price.ToString("0.00", CultureInfo.InvariantCulture));
+                                checkIn.ToString("yyyyMMdd"), checkOut.ToString("yyyyMMdd"), a.Paxes, price);
                             issuedLines.Add(lin);
-                            return new XElement("reg", new XAttribute("cod", (string)reg.Attribute("codigo")), new XAttribute("prr", price.ToString("0.00", CultureInfo.InvariantCulture)),
+                            return new XElement("reg", new XAttribute("cod", (string)reg.Attribute("codigo")), new XAttribute("prr", price),
                                 new XAttribute("div", "GBP"), new XAttribute("esr", "OK"), new XAttribute("nr", "0"), new XElement("lin", lin));
                         })))))))))));
         }
