@@ -1238,10 +1238,10 @@ namespace HotelSources
             {
                 pRequest="xml="+HttpUtility.UrlEncode(pRequest);
                 string myURLEnCode = "codigousu=" + _userName + "&clausu=" + _password + "&afiliacio=" + _Branch.Split('^')[0] + "&secacc=" + _Branch.Split('^')[1];
-                HttpWebRequest myReq = (HttpWebRequest)WebRequest.Create(HotelActionURL + myURLEnCode + "&" + pRequest);
-                byte[] paramBytes = Encoding.ASCII.GetBytes(pRequest);
+                HttpWebRequest myReq = (HttpWebRequest)WebRequest.Create(HotelActionURL);
+                byte[] paramBytes = Encoding.ASCII.GetBytes(myURLEnCode + "&" + pRequest);
                 myReq.Method = "POST";
-                myReq.ContentType = "text/xml;charset=iso-8859-1";
+                myReq.ContentType = "application/x-www-form-urlencoded";
                 myReq.ContentLength = paramBytes.Length;
                 Stream newStream = myReq.GetRequestStream();
                 newStream.Write(paramBytes, 0, paramBytes.Length);

@@ -1,8 +1,9 @@
 /*
  * A stand-in for the Restel supplier's XML server, which these machines cannot reach. It listens on
- * 127.0.0.1, reads the peticion from the xml parameter of the query, and answers the request types
- * that the adapter sends (110, 15, 24, 144, 202, 3, 142, 401) from its own data file hotels.xml,
- * keeping its reservations in memory while it runs. Every answer is computed from the request.
+ * 127.0.0.1, reads the agent's codes and the peticion from the form in the body of the POST, refuses
+ * a request without the agent's codes, and answers the request types that the adapter sends (110,
+ * 15, 24, 144, 202, 3, 142, 401) from its own data file hotels.xml, keeping its reservations in
+ * memory while it runs. Every answer is computed from the request.
  */
 using System;
 using System.Collections.Generic;
@@ -64,7 +65,11 @@ namespace RestelServer
                     string reply;
                     try
                     {
-                        reply = Answer(XElement.Parse(HttpUtility.ParseQueryString(context.Request.Url.Query)["xml"]));
+                        var form = HttpUtility.ParseQueryString(new StreamReader(context.Request.InputStream).ReadToEnd());
+                        if (string.IsNullOrEmpty(form["codigousu"]) || string.IsNullOrEmpty(form["clausu"]))
+                            reply = Error("0", "Acceso denegado");
+                        else
+                            reply = Answer(XElement.Parse(form["xml"]));
                     }
                     catch (Exception ex)
                     {
