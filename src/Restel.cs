@@ -1142,6 +1142,7 @@ namespace HotelSources
             pHotelSearch.Append("</parametros>");
             pHotelSearch.Append("</peticion>");
             string rQPMReservas = string.Empty;
+            string confirmRQ = string.Empty;
             if (GetSupplierRS(pHotelSearch.ToString(), HotelActionURL, ref rQPMReservas))
             {
                 Audit.SaveXml("Restel/Booking/PreBook_RQ_" + traceid, pHotelSearch.ToString(), string.Empty);
@@ -1166,12 +1167,13 @@ namespace HotelSources
                             pHotelSearch.Append("<accion>AE</accion>");
                             pHotelSearch.Append("</parametros>");
                             pHotelSearch.Append("</peticion>");
+                            confirmRQ = pHotelSearch.ToString();
                         }
                         break;
                     }
                 }
             }
-            return pHotelSearch.ToString();
+            return confirmRQ;
         }
         public string CancelBookingRQRS(HotelCancelRQRS CancelRequest)
         {

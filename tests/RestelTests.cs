@@ -59,15 +59,21 @@ namespace HotelSources.Tests
             hotel.Search(request, ref response);
             return response;
         }
-        private static HotelRoomRS Price(string traceId, string hotelId)
+        private static HotelSearchRQ TwoDoubleRoomsRequest(string traceId)
         {
-            Search(SearchRequest("search.xml", traceId));
+            HotelSearchRQ request = SearchRequest("search.xml", traceId);
+            request.Request.Rooms[1] = request.Request.Rooms[0];
+            return request;
+        }
+        private static HotelRoomRS Price(HotelSearchRQ request, string hotelId)
+        {
+            Search(request);
             IHotel hotel = new Restel();
-            return hotel.Price(SearchRequest("search.xml", traceId), hotelId).Deserialize<HotelRoomRS>();
+            return hotel.Price(request, hotelId).Deserialize<HotelRoomRS>();
         }
         private static string RoomTypeCode(string traceId)
         {
-            return Price(traceId, "|1001").RoomTypes.Single(r => r.RoomTypeCode.StartsWith(string.Format(BedAndBreakfastRoomTypeCode, CheckIn, CheckIn.AddDays(2)))).RoomTypeCode;
+            return Price(SearchRequest("search.xml", traceId), "|1001").RoomTypes.Single(r => r.RoomTypeCode.StartsWith(string.Format(BedAndBreakfastRoomTypeCode, CheckIn, CheckIn.AddDays(2)))).RoomTypeCode;
         }
         private static CheckRatesRS CheckRates(string traceId, string roomTypeCode)
         {
@@ -138,7 +144,7 @@ namespace HotelSources.Tests
         [Fact]
         public void PriceListsTheHotelsRoomsOnTheChosenBoard()
         {
-            HotelRoomRS rooms = Price("price", "|1001|BED AND BREAKFAST");
+            HotelRoomRS rooms = Price(SearchRequest("search.xml", "price"), "|1001|BED AND BREAKFAST");
 
             Assert.Equal("|1001", rooms.HotelCode);
             Assert.Equal("+34 910 000 101", rooms.PhoneNo);
@@ -224,6 +230,17 @@ namespace HotelSources.Tests
         {
             Assert.Equal(string.Empty, Book("book-unchecked", RoomTypeCode("book-unchecked")));
             Assert.Equal(string.Empty, Audit.FetchHotelXml("Bookings/book-unchecked_FB-0001.xml", ""));
+        }
+
+        [Fact]
+        public void BookThatFailsThePriceCheckSendsNoFurtherReservation()
+        {
+            // one room only and one bed and breakfast line, each for both rooms: the supplier's total is twice the price
+            string roomTypeCode = Price(TwoDoubleRoomsRequest("book-mismatch"), "|1001").RoomTypes.First(r => r.RoomTypeCode.Contains('^')).RoomTypeCode;
+            CheckRates("book-mismatch", roomTypeCode);
+
+            Assert.Equal(string.Empty, Book("book-mismatch", roomTypeCode));
+            Assert.Equal(string.Empty, Audit.FetchHotelXml("Restel/Booking/RQ_book-mismatch", ""));
         }
 
         [Fact]
