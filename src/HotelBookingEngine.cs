@@ -291,6 +291,8 @@ namespace HotelBookingEngine
         public AgentType Agent { get; set; }
         public AccommodationType Accommodation { get; set; }
         public BookRoomType[] Rooms { get; set; }
+        public GeneralInfoType GeneralInfo { get; set; }
+        public List<CurrencyConversionType> CurrencyConversion { get; set; }
     }
 
     public class HotelBookRS

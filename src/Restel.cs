@@ -1084,6 +1084,10 @@ namespace HotelSources
         }
         private string GetBookingRQ(HotelBookRQ BookRequest)
         {
+            if (BookRequest.GeneralInfo.RequestedCurrency != "GBP")
+            {
+                ConversionRate = BookRequest.CurrencyConversion.Where(x => x.FromCurrency == "GBP").FirstOrDefault().CurrentConversionFactor;
+            }
             XmlDocument preBookingRQ = new XmlDocument();
             preBookingRQ.XmlResolver = null;
             preBookingRQ.LoadXml(Audit.FetchHotelXml("Restel/Booking/CheckRates_RS_" + traceid,""));
@@ -1155,7 +1159,7 @@ namespace HotelSources
                 {
                     if (BookRequest.Accommodation.RoomTypeCode == hotelRoom.RoomTypes[r].RoomTypeCode)
                     {
-                        if (Math.Round(hotelRoom.RoomTypes[r].TotalPrice) == Math.Round(Convert.ToDecimal(rQPMReservasXML.Parametros.ImporteTotalReserva)))
+                        if (Math.Round(hotelRoom.RoomTypes[r].TotalPrice) == Math.Round(Convert.ToDecimal(rQPMReservasXML.Parametros.ImporteTotalReserva) * ConversionRate))
                         {
                             pHotelSearch.Clear();
                             pHotelSearch.Append("<peticion>");

@@ -84,11 +84,16 @@ namespace HotelSources.Tests
             IHotel hotel = new Restel();
             return hotel.CheckRates(request).Deserialize<CheckRatesRS>();
         }
-        private static string Book(string traceId, string roomTypeCode)
+        private static string Book(string traceId, string roomTypeCode, HotelSearchRQ search = null)
         {
             HotelBookRQ request = Load<HotelBookRQ>("book.xml");
             request.TraceId = traceId;
             request.Accommodation.RoomTypeCode = roomTypeCode;
+            if (search != null)
+            {
+                request.GeneralInfo = search.GeneralInfo;
+                request.CurrencyConversion = search.CurrencyConversion;
+            }
             IHotel hotel = new Restel();
             return hotel.Book(request);
         }
@@ -230,6 +235,19 @@ namespace HotelSources.Tests
         {
             Assert.Equal(string.Empty, Book("book-unchecked", RoomTypeCode("book-unchecked")));
             Assert.Equal(string.Empty, Audit.FetchHotelXml("Bookings/book-unchecked_FB-0001.xml", ""));
+        }
+
+        [Fact]
+        public void BookInAnotherCurrencyComparesThePriceInThatCurrency()
+        {
+            HotelSearchRQ search = SearchRequest("search.xml", "book-euros");
+            search.GeneralInfo.RequestedCurrency = "EUR";
+            search.CurrencyConversion = new List<CurrencyConversionType> { new CurrencyConversionType { FromCurrency = "GBP", CurrentConversionFactor = 1.2m } };
+            RoomsType room = Price(search, "|1001").RoomTypes[0];
+            CheckRates("book-euros", room.RoomTypeCode);
+
+            Assert.Equal(336.00m, room.TotalPrice);
+            Assert.Equal(HotelBookingStatus.Success, Book("book-euros", room.RoomTypeCode, search).Deserialize<HotelBookRS>().Status);
         }
 
         [Fact]
