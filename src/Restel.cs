@@ -266,7 +266,7 @@ namespace HotelSources
                                 hStay.BasicPropertyInfo.HotelCode = "|" + hotel.Cod;
                             if (hotel.Nom != null && string.IsNullOrEmpty(hStay.BasicPropertyInfo.HotelName))
                                 hStay.BasicPropertyInfo.HotelName = hotel.Nom;
-                            if ((hotel.Pob != null && hStay.BasicPropertyInfo.Address == null) || hStay.BasicPropertyInfo.Address.AddressLines == null)
+                            if ((hotel.Pob != null && hStay.BasicPropertyInfo.Address == null) || hStay.BasicPropertyInfo.Address?.AddressLines == null)
                             {
                                 hStay.BasicPropertyInfo.Address = new AddressType();
                                 hStay.BasicPropertyInfo.Address.AddressLines = new string[1];

@@ -131,7 +131,16 @@ namespace HotelSources.Tests
         {
             HotelSearchRS response = Search(SearchRequest("search-cities.xml", "search-two"));
 
-            Assert.Equal(new[] { "|1001", "|1002", "|1003", "|2001", "|2002" }, Codes(response));
+            Assert.Equal(new[] { "|1001", "|1002", "|1003", "|2001", "|2002", "|2003" }, Codes(response));
+        }
+
+        [Fact]
+        public void SearchKeepsEveryHotelWhenTheFirstHasNoTown()
+        {
+            HotelSearchRQ request = SearchRequest("search.xml", "no-town");
+            request.Request.HotelCity.RestelCode = "BCN";
+
+            Assert.Equal(new[] { "|2001", "|2002", "|2003" }, Codes(Search(request)));
         }
 
         [Fact]

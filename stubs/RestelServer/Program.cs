@@ -150,7 +150,7 @@ namespace RestelServer
             return Reply("110", new XElement("param", new XElement("hotls", new XAttribute("num", found.Count), found.Select(h => new XElement("hot",
                 new XElement("cod", (string)h.Attribute("codigo")),
                 new XElement("nom", (string)h.Attribute("nombre")),
-                new XElement("pob", (string)h.Attribute("poblacion")),
+                h.Attributes("poblacion").Select(a => new XElement("pob", a.Value)),
                 new XElement("cat", (string)h.Attribute("categoria")),
                 new XElement("foto", (string)h.Element("foto")),
                 new XElement("desc", (string)h.Attribute("descripcion")),
