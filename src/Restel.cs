@@ -1253,7 +1253,7 @@ namespace HotelSources
                 newStream.Write(paramBytes, 0, paramBytes.Length);
                 newStream.Close();
                 HttpWebResponse response = (HttpWebResponse)myReq.GetResponse();
-                StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
+                StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("ISO-8859-1"));
                 pSearchRS = reader.ReadToEnd().Replace("<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?>", "").Replace("<!DOCTYPE respuesta SYSTEM \"http://xml.hotelresb2b.com/xml/dtd/res_disponibilidad_110.dtd\">", "");
                 if (pSearchRS.Contains("Check-in date cannot be earlier than the current date."))
                     return false;

@@ -117,7 +117,7 @@ namespace HotelSources.Tests
 
             Assert.Equal(new[] { "|1001", "|1002", "|1003" }, Codes(response));
             HotelStay stay = response.HotelStays.Single(s => s.BasicPropertyInfo.HotelCode == "|1001");
-            Assert.Equal("Gran Via Plaza", stay.BasicPropertyInfo.HotelName);
+            Assert.Equal("Gran Vía Plaza", stay.BasicPropertyInfo.HotelName);
             Assert.Equal("4", stay.BasicPropertyInfo.StarRating);
             Assert.Equal("ROOM ONLY", stay.BasicPropertyInfo.Meals);
             Assert.Equal(34, stay.SourceId);
