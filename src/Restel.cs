@@ -18,9 +18,9 @@ namespace HotelSources
     public class Restel : IHotel
     {
         #region Global Variables
-        public static string _userName = string.Empty;
-        public static string _password = string.Empty;
-        public static string _Branch = string.Empty;
+        public string _userName = string.Empty;
+        public string _password = string.Empty;
+        public string _Branch = string.Empty;
         public static string HotelActionURL = ConfigurationManager.AppSettings["HotelActionURL"] ?? "http://xml.hotelresb2b.com/xml/listen_xml.jsp?";
         HotelSearchRQ _searchRequest;
         string traceid = string.Empty;
