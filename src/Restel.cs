@@ -712,7 +712,7 @@ namespace HotelSources
                         roomtype.BoardBasis = roomtype.BoardBasis + (string.IsNullOrEmpty(roomtype.BoardBasis) ? "" : ",") + getMealType(r.Cod);
                     }
                     if (r.Pvp != null && Convert.ToDecimal(r.Pvp) > Convert.ToDecimal(r.Prr))
-                        price += Convert.ToDecimal(r.Pvp);
+                        price += Convert.ToDecimal(r.Pvp) / Convert.ToInt32(r.Lin[0].Split('#')[1]);
                     else
                         price += Convert.ToDecimal(r.Prr) / Convert.ToInt32(r.Lin[0].Split('#')[1]);
                     foreach (string lin in r.Lin)

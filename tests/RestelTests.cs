@@ -172,6 +172,17 @@ namespace HotelSources.Tests
         }
 
         [Fact]
+        public void PriceOfTwoLikeRoomsAtARetailRateIsTheSearchPrice()
+        {
+            HotelSearchRQ request = TwoDoubleRoomsRequest("price-retail");
+
+            HotelRoomRS rooms = Price(request, "|1002");
+
+            Assert.Equal(200.00m, Search(request).HotelStays.Single(s => s.BasicPropertyInfo.HotelCode == "|1002").TotalAmount);
+            Assert.Equal(200.00m, rooms.RoomTypes[0].TotalPrice);
+        }
+
+        [Fact]
         public void CheckRatesReadsTheCancelPolicies()
         {
             CheckRatesRS rates = CheckRates("checkrates", RoomTypeCode("checkrates"));

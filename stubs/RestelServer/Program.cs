@@ -165,6 +165,7 @@ namespace RestelServer
                                 checkIn.ToString("yyyyMMdd"), checkOut.ToString("yyyyMMdd"), a.Paxes, price);
                             issuedLines.Add(lin);
                             return new XElement("reg", new XAttribute("cod", (string)reg.Attribute("codigo")), new XAttribute("prr", price),
+                                reg.Attributes("pvp").Select(pvp => new XAttribute("pvp", (decimal.Parse(pvp.Value, CultureInfo.InvariantCulture) * nights * a.Rooms).ToString("0.00", CultureInfo.InvariantCulture))),
                                 new XAttribute("div", "GBP"), new XAttribute("esr", "OK"), new XAttribute("nr", "0"), new XElement("lin", lin));
                         })))))))))));
         }
