@@ -208,7 +208,7 @@ namespace HotelSources
             pHotelSearch.Append("<parametros>");
             pHotelSearch.Append("<provincia>" + (string.IsNullOrEmpty(CityCode) ? hb.HotelCity.RestelCode : CityCode) + "</provincia>");
             pHotelSearch.Append("<poblacion></poblacion>");
-            pHotelSearch.Append("<pais>MV</pais>");
+            pHotelSearch.Append("<pais>" + hb.HotelCity.CountryCode + "</pais>");
             pHotelSearch.Append("<pais_cliente>ES</pais_cliente>");
             pHotelSearch.Append("<categoria>0</categoria>");
             pHotelSearch.Append("<radio>9</radio>");

@@ -146,7 +146,7 @@ namespace RestelServer
             var asked = Enumerable.Range(1, 99).TakeWhile(i => p.Element("paxes" + i) != null)
                 .GroupBy(i => (string)p.Element("paxes" + i))
                 .Select(g => new { Paxes = g.Key, Rooms = g.Sum(i => (int)p.Element("numhab" + i)) }).ToList();
-            List<XElement> found = hotels.Elements("provincia").Where(x => (string)x.Attribute("codigo") == (string)p.Element("provincia")).Elements("hotel").ToList();
+            List<XElement> found = hotels.Elements("provincia").Where(x => (string)x.Attribute("codigo") == (string)p.Element("provincia") && (string)x.Attribute("pais") == (string)p.Element("pais")).Elements("hotel").ToList();
             return Reply("110", new XElement("param", new XElement("hotls", new XAttribute("num", found.Count), found.Select(h => new XElement("hot",
                 new XElement("cod", (string)h.Attribute("codigo")),
                 new XElement("nom", (string)h.Attribute("nombre")),
