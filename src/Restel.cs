@@ -868,7 +868,7 @@ namespace HotelSources
                                 CancelPenaltyType cancelPenalty = new CancelPenaltyType();
 
                                 cancelPenalty.AmountPercent = new AmountPercentType();
-                                if (!string.IsNullOrEmpty(cPenality.EstComGasto) && Convert.ToInt32(cPenality.EstComGasto) > 0)
+                                if (!string.IsNullOrEmpty(cPenality.EstComGasto) && Convert.ToDecimal((cPenality.EstComGasto).Replace(",", ".")) > 0)
                                 {
                                     cancelPenalty.AmountPercent.BasisType = AmountPercentTypeBasisType.DEFAULT;
                                     cancelPenalty.AmountPercent.Percent = Convert.ToDecimal((cPenality.EstComGasto).Replace(",", "."));

@@ -193,7 +193,7 @@ namespace HotelSources.Tests
             Assert.Equal(AmountPercentTypeBasisType.NIGHTS, penalties[0].AmountPercent.BasisType);
             Assert.Equal(1, penalties[0].AmountPercent.NmbrOfNights);
             Assert.Equal(AmountPercentTypeBasisType.DEFAULT, penalties[1].AmountPercent.BasisType);
-            Assert.Equal(100m, penalties[1].AmountPercent.Percent);
+            Assert.Equal(50.5m, penalties[1].AmountPercent.Percent);
             Assert.Equal(CheckIn, penalties[1].End);
         }
 
