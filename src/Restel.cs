@@ -1255,6 +1255,8 @@ namespace HotelSources
                 HttpWebResponse response = (HttpWebResponse)myReq.GetResponse();
                 StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("ISO-8859-1"));
                 pSearchRS = reader.ReadToEnd().Replace("<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?>", "").Replace("<!DOCTYPE respuesta SYSTEM \"http://xml.hotelresb2b.com/xml/dtd/res_disponibilidad_110.dtd\">", "");
+                reader.Close();
+                response.Close();
                 if (pSearchRS.Contains("Check-in date cannot be earlier than the current date."))
                     return false;
             }
