@@ -198,8 +198,7 @@ namespace HotelSources
         #region  Private Method
         private string GetSearchRQ(string CityCode = "")
         {
-            HotelSearchRQ request = _searchRequest;
-            Request hb = request.Request;
+            Request hb = _searchRequest.Request;
             StringBuilder pHotelSearch = new StringBuilder();
             pHotelSearch.Append("<peticion>");
             pHotelSearch.Append("<tipo>110</tipo>");
@@ -250,10 +249,8 @@ namespace HotelSources
                     searchRS = "<HotelResults>" + searchRS.Replace("\n\n", String.Empty) + "</HotelResults>";
                 SerializeDeserialize<HotelResults> sd = new SerializeDeserialize<HotelResults>();
                 HotelResults hResults = sd.DeserializeData(searchRS.Replace("<?xml version=\"1.0\"?>", ""));
-                XmlDocument doc = new XmlDocument();
                 if (hResults != null)
                 {
-                    List<string> fs = new List<string>();
                     foreach (Respuesta data in hResults.Respuesta)
                     {
                         foreach (Hot hotel in data.Param.Hotls.Hot)
@@ -289,7 +286,6 @@ namespace HotelSources
                             decimal totalPrice = decimal.Zero;
                             string boardBasis = string.Empty;
                             string HotelBoardBasis = string.Empty;//get all boards
-                            DateTime[] paxdatetime = new DateTime[_searchRequest.Request.Rooms.Length];
 
                             #region group rooms for roomrecombination
                             List<Reg> filterRooms = new List<Reg>();
@@ -473,18 +469,12 @@ namespace HotelSources
                 string sFilterMealType = string.Empty;
                 if (hotelId.Split('|').Count() > 2)
                     sFilterMealType = !string.IsNullOrEmpty(hotelId.Split('|')[2]) ? hotelId.Split('|')[2] : "";
-                string RQ_BoardBasis = string.Empty;
-                string RoomType_Filter = string.Empty;
-                string BedType_Filter = string.Empty;
                 HotelRoomRS hoteRooml = new HotelRoomRS();
-                List<RoomsType> rooms = new List<RoomsType>();
-                List<RoomsType> multiRooms = new List<RoomsType>();
 
                 hoteRooml.EchoToken = _searchRequest.EchoToken;
                 hoteRooml.TransactionIdentifier = traceid;
                 hoteRooml.TimeStamp = DateTime.Now;
                 hoteRooml.SourceId = (int)HotelSource.Rest;
-                Request hb = _searchRequest.Request;
                 BasicAmenity _RoomAmenities = new BasicAmenity();
                 string _OtherAmenities = string.Empty;
                 foreach (Respuesta data in hResults.Respuesta)
@@ -493,7 +483,6 @@ namespace HotelSources
                     {
                         if (hotel.Cod == HotelList[1])
                         {
-                            BasicPropertyInfoType hStay = new BasicPropertyInfoType();
                             if (hotel.Cod != null && hotel.Cod != null) hoteRooml.HotelCode = "|" + hotel.Cod;
                             if (hotel.Nom != null && string.IsNullOrEmpty(hoteRooml.HotelName)) hoteRooml.HotelName = hotel.Nom;
                             if (hotel.Lat != null) hoteRooml.Latitude = Convert.ToString(hotel.Lat);
@@ -578,13 +567,12 @@ namespace HotelSources
         }
         private List<RoomsType> GetRoomCombination(Hot hotel, string hotelId, ref BasicAmenity RoomAmenities, ref string OtherAmenities, string meal, int SourceId)
         {
-            Hot SelectedRoom = hotel;
             List<RoomsType> roomCombinations = new List<RoomsType>();
             List<string> RoomTypeCode = new List<string>();
             List<string> BoardBasis = new List<string>();
             #region group rooms for roomrecombination
             List<Reg> filterRooms = new List<Reg>();
-            foreach (Pax p in SelectedRoom.Res.Pax)
+            foreach (Pax p in hotel.Res.Pax)
             {
                 foreach (Hab hb in p.Hab)
                 {
@@ -949,39 +937,38 @@ namespace HotelSources
         {
             string bookingResponse = string.Empty;
             string bookingRS = string.Empty;
-            string bookingRQ = string.Empty;
             traceid = BookRequest.TraceId;
             bool status = false;
             if (getCredentials(BookRequest.AgentSupplierMapping))
             {
-                string bookingRQ1 = string.Empty;
+                string bookingRQ = string.Empty;
                 
                 try
                 {
-                    bookingRQ1 = GetBookingRQ(BookRequest);
-                    Audit.SaveXml("Restel/Booking/RQ_" + traceid, bookingRQ1, string.Empty);
+                    bookingRQ = GetBookingRQ(BookRequest);
+                    Audit.SaveXml("Restel/Booking/RQ_" + traceid, bookingRQ, string.Empty);
                 }
                 catch (Exception ex)
                 {
                     Audit.HotelBookingLog(traceid, EventType.Book.ToString(), "Restel Book:- error while generating book request: Exception- " + ex.Message, "", "", false);
                 }
-                if (!string.IsNullOrEmpty(bookingRQ1) && System.Convert.ToString(ConfigurationManager.AppSettings["IsBookingLive"])=="1" && GetSupplierRS(bookingRQ1, HotelActionURL, ref bookingRS))
+                if (!string.IsNullOrEmpty(bookingRQ) && System.Convert.ToString(ConfigurationManager.AppSettings["IsBookingLive"])=="1" && GetSupplierRS(bookingRQ, HotelActionURL, ref bookingRS))
                 {
                     try
                     {
-                        Audit.SaveXml("Restel/Certification/Scenario4/Request3.xml", bookingRQ1.ToString(), string.Empty);
+                        Audit.SaveXml("Restel/Certification/Scenario4/Request3.xml", bookingRQ.ToString(), string.Empty);
                         Audit.SaveXml("Restel/Certification/Scenario4/Response3.xml", bookingRS.ToString(), string.Empty);
                         bookingResponse = GetBookingRS(bookingRS, BookRequest, ref status);
-                        Audit.InsertBookingDetail(BookRequest.FileBookingId, BookRequest.TraceId, "Restel", BookRequest.Agent.UserName, status.ToString(), bookingRQ1, bookingRS, BookRequest.Serialize(), bookingResponse, "Restel");
+                        Audit.InsertBookingDetail(BookRequest.FileBookingId, BookRequest.TraceId, "Restel", BookRequest.Agent.UserName, status.ToString(), bookingRQ, bookingRS, BookRequest.Serialize(), bookingResponse, "Restel");
                     }
                     catch (Exception ex)
                     {
-                        Audit.HotelBookingLog(traceid, EventType.Book.ToString(), "exception while parsing booking response: Exception - " + ex.Message, ex.ToString() + " | Request:-" + bookingRQ1, "Restel", false);
+                        Audit.HotelBookingLog(traceid, EventType.Book.ToString(), "exception while parsing booking response: Exception - " + ex.Message, ex.ToString() + " | Request:-" + bookingRQ, "Restel", false);
                     }
                 }
                 else
                 {
-                    Audit.HotelBookingLog(traceid, EventType.Book.ToString(), "exception while supplier booking interation", "Request:-" + bookingRQ1 + " Response:-" + bookingRS, "Restel", false);
+                    Audit.HotelBookingLog(traceid, EventType.Book.ToString(), "exception while supplier booking interation", "Request:-" + bookingRQ + " Response:-" + bookingRS, "Restel", false);
                 }
                 Audit.SaveXml("Restel/Booking/RS_" + traceid, bookingRS, "");
             }
@@ -1307,8 +1294,7 @@ namespace HotelSources
         }
         private string GetInfo(string total, string currency)
         {
-            string policyCode = string.Empty;
-            policyCode = total + '|' + currency + "|supplierdeadline";
+            string policyCode = total + '|' + currency + "|supplierdeadline";
             return EncryptDecryptData.Encode(policyCode);
         }
 
