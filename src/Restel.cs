@@ -98,8 +98,8 @@ namespace HotelSources
                         {
                             try
                             {
-                                Audit.SaveXml("Restel/Certification/Scenario4/Request110.xml", searchRQ.ToString(), string.Empty);
-                                Audit.SaveXml("Restel/Certification/Scenario4/Response110.xml", searchRS.ToString(), string.Empty);
+                                Audit.SaveXml("Restel/Certification/Scenario4/Request110.xml", searchRQ, string.Empty);
+                                Audit.SaveXml("Restel/Certification/Scenario4/Response110.xml", searchRS, string.Empty);
                                 Audit.SaveXml("Restel/Search/RS_" + traceid, "<HotelResults>" + searchRS + "</HotelResults>", string.Empty);
                                 GetSearchRS(searchRS, ref response, ref SupplierCount, ref ParseCount);
                                 Audit.Add(traceid, EventType.Search.ToString(), "successfull supplier interation", string.Empty, "Restel", true, searchRQ, searchRS, SupplierCount, ParseCount);
@@ -270,9 +270,9 @@ namespace HotelSources
                                 hStay.BasicPropertyInfo.Address.CityName = hotel.Pob;
                             }
                             if (string.IsNullOrEmpty(hStay.BasicPropertyInfo.HotelPictures))
-                                hStay.BasicPropertyInfo.HotelPictures = Convert.ToString(hotel.Foto);
+                                hStay.BasicPropertyInfo.HotelPictures = hotel.Foto;
                             if (string.IsNullOrEmpty(hStay.BasicPropertyInfo.HotelDescription))
-                                hStay.BasicPropertyInfo.HotelDescription = Convert.ToString(hotel.Desc);
+                                hStay.BasicPropertyInfo.HotelDescription = hotel.Desc;
                             if (hotel.Cat != null && string.IsNullOrEmpty(hStay.BasicPropertyInfo.StarRating))
                             {
                                 hStay.BasicPropertyInfo.StarRating = HotelProperty.GetStarRating(hotel.Cat);
@@ -411,7 +411,7 @@ namespace HotelSources
 
                                         if (response.Filter.Meals == null || !response.Filter.Meals.Contains(boardBasis))
                                         {
-                                            if (MapHotelBoardBasis.IsMasterBoardBasis(boardBasis) == true)
+                                            if (MapHotelBoardBasis.IsMasterBoardBasis(boardBasis))
                                             {
                                                 response.Filter.Meals = response.Filter.Meals + (!string.IsNullOrEmpty(response.Filter.Meals) ? "," : "") + boardBasis;
                                             }
@@ -483,11 +483,11 @@ namespace HotelSources
                     {
                         if (hotel.Cod == HotelList[1])
                         {
-                            if (hotel.Cod != null && hotel.Cod != null) hoteRooml.HotelCode = "|" + hotel.Cod;
+                            if (hotel.Cod != null) hoteRooml.HotelCode = "|" + hotel.Cod;
                             if (hotel.Nom != null && string.IsNullOrEmpty(hoteRooml.HotelName)) hoteRooml.HotelName = hotel.Nom;
-                            if (hotel.Lat != null) hoteRooml.Latitude = Convert.ToString(hotel.Lat);
-                            if (hotel.Lon != null) hoteRooml.Longitude = Convert.ToString(hotel.Lon);
-                            if (hotel.Desc != null) hoteRooml.HotelDescription = Convert.ToString(hotel.Desc);
+                            if (hotel.Lat != null) hoteRooml.Latitude = hotel.Lat;
+                            if (hotel.Lon != null) hoteRooml.Longitude = hotel.Lon;
+                            if (hotel.Desc != null) hoteRooml.HotelDescription = hotel.Desc;
                             StringBuilder pHotelSearch = new StringBuilder();
                             string CommonHS = string.Empty;
                             pHotelSearch.Append("<peticion>");
@@ -510,13 +510,13 @@ namespace HotelSources
                                     {
                                         hoteRooml.Images = new Image[CommonRS.Parametros.Hotel.Fotos.Foto.Count];
                                         hoteRooml.Images[0] = new Image();
-                                        hoteRooml.Images[0].Url = Convert.ToString(image);
+                                        hoteRooml.Images[0].Url = image;
                                         k++;
                                     }
                                     else
                                     {
                                         hoteRooml.Images[k] = new Image();
-                                        hoteRooml.Images[k].Url = Convert.ToString(image);
+                                        hoteRooml.Images[k].Url = image;
                                         k++;
                                     }
                                 }
@@ -524,12 +524,12 @@ namespace HotelSources
                                 foreach (Servicio facilities in CommonRS.Parametros.Hotel.Servicios.Servicio)
                                 {
                                     if (!string.IsNullOrEmpty(facilities.DescServ))
-                                        hoteRooml.Facilities.Add(new HotelFacilities { Type = Convert.ToString(facilities.DescServ), Description = Convert.ToString(facilities.DescServ), Value = "" });
+                                        hoteRooml.Facilities.Add(new HotelFacilities { Type = facilities.DescServ, Description = facilities.DescServ, Value = "" });
                                 }
                                 foreach (ServicioHabitacion facilities in CommonRS.Parametros.Hotel.ServiciosHabitacion.ServicioHabitacion)
                                 {
                                     if (!string.IsNullOrEmpty(facilities.Descripciones))
-                                        hoteRooml.Facilities.Add(new HotelFacilities { Type = Convert.ToString(facilities.Descripciones), Description = Convert.ToString(facilities.Descripciones), Value = "" });
+                                        hoteRooml.Facilities.Add(new HotelFacilities { Type = facilities.Descripciones, Description = facilities.Descripciones, Value = "" });
                                 }
                                 if (CommonRS.Parametros.Hotel.Direccion != null)
                                     hoteRooml.Address = CommonRS.Parametros.Hotel.Direccion;
@@ -546,7 +546,7 @@ namespace HotelSources
                                 hoteRooml.GTCityId = _searchRequest.Request.HotelCity.GTCityId;
                                 hoteRooml.CountryCode = _searchRequest.Request.HotelCity.CountryCode;
                                 if (!string.IsNullOrEmpty(hotel.Pob))
-                                    hoteRooml.CityName = Convert.ToString(hotel.Pob);
+                                    hoteRooml.CityName = hotel.Pob;
                             }
                             if (hotel.Nom != null && string.IsNullOrEmpty(hoteRooml.HotelName)) hoteRooml.HotelName = hotel.Nom;
                             HotelProperty.GetCityInfo(ref hoteRooml, _searchRequest.Request.HotelCity);
@@ -765,7 +765,7 @@ namespace HotelSources
                         if (GetSupplierRS(pPreBook.ToString(), HotelActionURL, ref CommonPB))
                         {
                             Audit.SaveXml("Restel/Certification/Scenario4/Request24.xml", pPreBook.ToString(), string.Empty);
-                            Audit.SaveXml("Restel/Certification/Scenario4/Response24.xml", CommonPB.ToString(), string.Empty);
+                            Audit.SaveXml("Restel/Certification/Scenario4/Response24.xml", CommonPB, string.Empty);
                         }
                         checkRatesRQ = CheckRatesRQ(CheckRatesRequest);
                         Audit.SaveXml("Restel/Booking/CheckRates_RQ_" + traceid, checkRatesRQ, "");
@@ -778,8 +778,8 @@ namespace HotelSources
                     {
                         try
                         {
-                            Audit.SaveXml("Restel/Certification/Scenario4/Request144.xml", checkRatesRQ.ToString(), string.Empty);
-                            Audit.SaveXml("Restel/Certification/Scenario4/Response144.xml", prebookingRS.ToString(), string.Empty);
+                            Audit.SaveXml("Restel/Certification/Scenario4/Request144.xml", checkRatesRQ, string.Empty);
+                            Audit.SaveXml("Restel/Certification/Scenario4/Response144.xml", prebookingRS, string.Empty);
                             Audit.SaveXml("Restel/Booking/CheckRates_RS_" + traceid, prebookingRS, "");
                             checkRatesRS = CheckRatesRS(prebookingRS, CheckRatesRequest);
                             Audit.Add(traceid, EventType.CheckRate.ToString(), "successfully done supplier prebooking", string.Empty, "Restel", true, checkRatesRQ, prebookingRS, 0, 0);
@@ -868,8 +868,8 @@ namespace HotelSources
                                 }
                                 cancelPenalty.End = Convert.ToDateTime(cPenality.Fecha.Split('/')[0] + "/" + cPenality.Fecha.Split('/')[1] + "/" + cPenality.Fecha.Split('/')[2]);
                                 cancelPenalty.Start = Convert.ToDateTime(cPenality.Fecha.Split('/')[0] + "/" + cPenality.Fecha.Split('/')[1] + "/" + cPenality.Fecha.Split('/')[2]).AddDays(-cPenality.DiasAntelacion);
-                                cancelPenalty.Start = ((Convert.ToDateTime(cancelPenalty.Start).AddDays(-(CheckRatesRequest.Agent.PrePaymentDeadline))) > (DateTime.Now.Date) ? (Convert.ToDateTime(cancelPenalty.Start).AddDays(-(CheckRatesRequest.Agent.PrePaymentDeadline))) : DateTime.Now.Date);
-                                cancelPenalty.End = (string.IsNullOrEmpty(cancelPenalty.End.ToString()) ? (CheckRatesRequest.StayDateRange.Start.AddDays(-(CheckRatesRequest.Agent.PrePaymentDeadline))) : (Convert.ToDateTime(cancelPenalty.End).Date.AddDays(-(CheckRatesRequest.Agent.PrePaymentDeadline)) < DateTime.Now.Date ? DateTime.Now.Date : (Convert.ToDateTime(cancelPenalty.End).Date.AddDays(-(CheckRatesRequest.Agent.PrePaymentDeadline)))));
+                                cancelPenalty.Start = ((cancelPenalty.Start.AddDays(-(CheckRatesRequest.Agent.PrePaymentDeadline))) > (DateTime.Now.Date) ? (cancelPenalty.Start.AddDays(-(CheckRatesRequest.Agent.PrePaymentDeadline))) : DateTime.Now.Date);
+                                cancelPenalty.End = (string.IsNullOrEmpty(cancelPenalty.End.ToString()) ? (CheckRatesRequest.StayDateRange.Start.AddDays(-(CheckRatesRequest.Agent.PrePaymentDeadline))) : (cancelPenalty.End.Date.AddDays(-(CheckRatesRequest.Agent.PrePaymentDeadline)) < DateTime.Now.Date ? DateTime.Now.Date : (cancelPenalty.End.Date.AddDays(-(CheckRatesRequest.Agent.PrePaymentDeadline)))));
                                 if (pmReservasRS.Parametros.PoliticaCanc.Count == (i + 1))
                                 {
                                     cancelPenalty.Start = cancelPenalty.Start.AddDays(1);
@@ -885,7 +885,7 @@ namespace HotelSources
                             CancelPenaltyType cancelPenalty = new CancelPenaltyType();
                             cancelPenalty.AmountPercent = new AmountPercentType();
                             cancelPenalty.AmountPercent.BasisType = AmountPercentTypeBasisType.DEFAULT;
-                            cancelPenalty.AmountPercent.Percent = Convert.ToDecimal("100");
+                            cancelPenalty.AmountPercent.Percent = 100;
                             cancelPenalty.End = CheckRatesRequest.StayDateRange.Start;
                             cancelPenalty.Start = DateTime.Now.Date;
                             lstCancel.Add(cancelPenalty);
@@ -952,12 +952,12 @@ namespace HotelSources
                 {
                     Audit.HotelBookingLog(traceid, EventType.Book.ToString(), "Restel Book:- error while generating book request: Exception- " + ex.Message, "", "", false);
                 }
-                if (!string.IsNullOrEmpty(bookingRQ) && System.Convert.ToString(ConfigurationManager.AppSettings["IsBookingLive"])=="1" && GetSupplierRS(bookingRQ, HotelActionURL, ref bookingRS))
+                if (!string.IsNullOrEmpty(bookingRQ) && ConfigurationManager.AppSettings["IsBookingLive"]=="1" && GetSupplierRS(bookingRQ, HotelActionURL, ref bookingRS))
                 {
                     try
                     {
-                        Audit.SaveXml("Restel/Certification/Scenario4/Request3.xml", bookingRQ.ToString(), string.Empty);
-                        Audit.SaveXml("Restel/Certification/Scenario4/Response3.xml", bookingRS.ToString(), string.Empty);
+                        Audit.SaveXml("Restel/Certification/Scenario4/Request3.xml", bookingRQ, string.Empty);
+                        Audit.SaveXml("Restel/Certification/Scenario4/Response3.xml", bookingRS, string.Empty);
                         bookingResponse = GetBookingRS(bookingRS, BookRequest, ref status);
                         Audit.InsertBookingDetail(BookRequest.FileBookingId, BookRequest.TraceId, "Restel", BookRequest.Agent.UserName, status.ToString(), bookingRQ, bookingRS, BookRequest.Serialize(), bookingResponse, "Restel");
                     }
@@ -1004,7 +1004,7 @@ namespace HotelSources
                         pHotelSearch.Append("<tipo>142</tipo>");
                         pHotelSearch.Append("<nombre>Servicio de gastos de cancelación de reserva confirmada</nombre>");
                         pHotelSearch.Append("<parametros>");
-                        pHotelSearch.Append("<usuario>" + _Branch.ToString().Split('^')[2] + "</usuario>");
+                        pHotelSearch.Append("<usuario>" + _Branch.Split('^')[2] + "</usuario>");
                         pHotelSearch.Append("<localizador>" + xroot.SelectSingleNode("parametros/localizador").InnerText + "</localizador>");
                         pHotelSearch.Append("<idioma>2</idioma>");
                         pHotelSearch.Append("</parametros>");
@@ -1012,7 +1012,7 @@ namespace HotelSources
                         if (GetSupplierRS(pHotelSearch.ToString(), HotelActionURL, ref cancelRQ))
                         {
                             Audit.SaveXml("Restel/Certification/Scenario4/Request142.xml", pHotelSearch.ToString(), string.Empty);
-                            Audit.SaveXml("Restel/Certification/Scenario4/Response142.xml", cancelRQ.ToString(), string.Empty);
+                            Audit.SaveXml("Restel/Certification/Scenario4/Response142.xml", cancelRQ, string.Empty);
                         }
                         XmlNode facilitieLists = xroot.SelectSingleNode("parametros/observaciones");
                         if (result.Parametros.Observaciones != null)
@@ -1121,7 +1121,7 @@ namespace HotelSources
                     for (int child = 0; child < BookRequest.Rooms[room].Childs.Length; child++)
                     {
                         pHotelSearch.Append("<pax>");
-                        pHotelSearch.Append("<titulo>" + SecurityElement.Escape(Convert.ToString(BookRequest.Rooms[room].Childs[child].Title)) + "</titulo>");
+                        pHotelSearch.Append("<titulo>" + SecurityElement.Escape(BookRequest.Rooms[room].Childs[child].Title) + "</titulo>");
                         pHotelSearch.Append("<nombrePax>" + SecurityElement.Escape(BookRequest.Rooms[room].Childs[child].FirstName) + "</nombrePax>");
                         pHotelSearch.Append("<apellidos>" + SecurityElement.Escape(BookRequest.Rooms[room].Childs[child].LastName) + "</apellidos>");
                         pHotelSearch.Append("<edad>" + BookRequest.Rooms[room].Childs[child].Age + "</edad>");
@@ -1137,7 +1137,7 @@ namespace HotelSources
             if (GetSupplierRS(pHotelSearch.ToString(), HotelActionURL, ref rQPMReservas))
             {
                 Audit.SaveXml("Restel/Booking/PreBook_RQ_" + traceid, pHotelSearch.ToString(), string.Empty);
-                Audit.SaveXml("Restel/Booking/PreBook_RS_" + traceid, rQPMReservas.ToString(), string.Empty);
+                Audit.SaveXml("Restel/Booking/PreBook_RS_" + traceid, rQPMReservas, string.Empty);
                 SerializeDeserialize<Respuesta> sd = new SerializeDeserialize<Respuesta>();
                 Respuesta rQPMReservasXML = sd.DeserializeData(rQPMReservas.Replace("<?xml version=\"1.0\"?>", ""));
                 string strHotelRooms = Audit.FetchHotelXml("Rooms/ParseRS_" + traceid + "_" + HotelSource.Rest.ToString(), "");
@@ -1181,8 +1181,8 @@ namespace HotelSources
                     pCancelling.Append("<agencia>Agencia prueba</agencia>");
                     pCancelling.Append("<tipo>401</tipo>");
                     pCancelling.Append("<parametros>");
-                    pCancelling.Append("<localizador_largo>" + SecurityElement.Escape(CancelRequest.SupplierRef.ToString().Split('^')[0]) + "</localizador_largo>");
-                    pCancelling.Append("<localizador_corto>" + SecurityElement.Escape(CancelRequest.SupplierRef.ToString().Split('^')[1]) + "</localizador_corto>");
+                    pCancelling.Append("<localizador_largo>" + SecurityElement.Escape(CancelRequest.SupplierRef.Split('^')[0]) + "</localizador_largo>");
+                    pCancelling.Append("<localizador_corto>" + SecurityElement.Escape(CancelRequest.SupplierRef.Split('^')[1]) + "</localizador_corto>");
                     pCancelling.Append("</parametros>");
                     pCancelling.Append("</peticion>");
                     Audit.SaveXml("Restel/Cancel/RQ_" + traceid, pCancelling.ToString(), "");
@@ -1191,7 +1191,7 @@ namespace HotelSources
                         try
                         {
                             Audit.SaveXml("Restel/Certification/Scenario4/Request401.xml", pCancelling.ToString(), string.Empty);
-                            Audit.SaveXml("Restel/Certification/Scenario4/Response401.xml", cancelHotelRS.ToString(), string.Empty);
+                            Audit.SaveXml("Restel/Certification/Scenario4/Response401.xml", cancelHotelRS, string.Empty);
                             Audit.SaveXml("Restel/Cancel/RS_" + traceid, cancelHotelRS, "");
                             XmlDocument doc = new XmlDocument();
                             doc.XmlResolver = null;
