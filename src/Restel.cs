@@ -257,7 +257,7 @@ namespace HotelSources
                         {
                             SupplierCount = SupplierCount + 1;
                             HotelStay hStay = new HotelStay();
-                            hStay.SourceId = 34;
+                            hStay.SourceId = (int)HotelSource.Rest;
                             hStay.BasicPropertyInfo = new BasicPropertyInfoType();
                             if (hotel.Cod != null)
                                 hStay.BasicPropertyInfo.HotelCode = "|" + hotel.Cod;
