@@ -296,7 +296,7 @@ namespace HotelSources
                                     foreach (Reg r in hb.Reg)
                                     {
                                         Reg reg = new Reg();
-                                        reg.RoomNane = hb.Desc;
+                                        reg.RoomName = hb.Desc;
                                         reg.AdultChldCode = p.Cod;
                                         reg.Lin = r.Lin;
                                         reg.Esr = r.Esr;
@@ -469,12 +469,12 @@ namespace HotelSources
                 string sFilterMealType = string.Empty;
                 if (hotelId.Split('|').Count() > 2)
                     sFilterMealType = !string.IsNullOrEmpty(hotelId.Split('|')[2]) ? hotelId.Split('|')[2] : "";
-                HotelRoomRS hoteRooml = new HotelRoomRS();
+                HotelRoomRS hotelRoom = new HotelRoomRS();
 
-                hoteRooml.EchoToken = _searchRequest.EchoToken;
-                hoteRooml.TransactionIdentifier = traceid;
-                hoteRooml.TimeStamp = DateTime.Now;
-                hoteRooml.SourceId = (int)HotelSource.Rest;
+                hotelRoom.EchoToken = _searchRequest.EchoToken;
+                hotelRoom.TransactionIdentifier = traceid;
+                hotelRoom.TimeStamp = DateTime.Now;
+                hotelRoom.SourceId = (int)HotelSource.Rest;
                 BasicAmenity _RoomAmenities = new BasicAmenity();
                 string _OtherAmenities = string.Empty;
                 foreach (Respuesta data in hResults.Respuesta)
@@ -483,11 +483,11 @@ namespace HotelSources
                     {
                         if (hotel.Cod == HotelList[1])
                         {
-                            if (hotel.Cod != null) hoteRooml.HotelCode = "|" + hotel.Cod;
-                            if (hotel.Nom != null && string.IsNullOrEmpty(hoteRooml.HotelName)) hoteRooml.HotelName = hotel.Nom;
-                            if (hotel.Lat != null) hoteRooml.Latitude = hotel.Lat;
-                            if (hotel.Lon != null) hoteRooml.Longitude = hotel.Lon;
-                            if (hotel.Desc != null) hoteRooml.HotelDescription = hotel.Desc;
+                            if (hotel.Cod != null) hotelRoom.HotelCode = "|" + hotel.Cod;
+                            if (hotel.Nom != null && string.IsNullOrEmpty(hotelRoom.HotelName)) hotelRoom.HotelName = hotel.Nom;
+                            if (hotel.Lat != null) hotelRoom.Latitude = hotel.Lat;
+                            if (hotel.Lon != null) hotelRoom.Longitude = hotel.Lon;
+                            if (hotel.Desc != null) hotelRoom.HotelDescription = hotel.Desc;
                             StringBuilder pHotelSearch = new StringBuilder();
                             string CommonHS = string.Empty;
                             pHotelSearch.Append("<peticion>");
@@ -508,53 +508,53 @@ namespace HotelSources
                                 {
                                     if (k == 0)
                                     {
-                                        hoteRooml.Images = new Image[CommonRS.Parametros.Hotel.Fotos.Foto.Count];
-                                        hoteRooml.Images[0] = new Image();
-                                        hoteRooml.Images[0].Url = image;
+                                        hotelRoom.Images = new Image[CommonRS.Parametros.Hotel.Fotos.Foto.Count];
+                                        hotelRoom.Images[0] = new Image();
+                                        hotelRoom.Images[0].Url = image;
                                         k++;
                                     }
                                     else
                                     {
-                                        hoteRooml.Images[k] = new Image();
-                                        hoteRooml.Images[k].Url = image;
+                                        hotelRoom.Images[k] = new Image();
+                                        hotelRoom.Images[k].Url = image;
                                         k++;
                                     }
                                 }
-                                hoteRooml.Facilities = new List<HotelFacilities>();
+                                hotelRoom.Facilities = new List<HotelFacilities>();
                                 foreach (Servicio facilities in CommonRS.Parametros.Hotel.Servicios.Servicio)
                                 {
                                     if (!string.IsNullOrEmpty(facilities.DescServ))
-                                        hoteRooml.Facilities.Add(new HotelFacilities { Type = facilities.DescServ, Description = facilities.DescServ, Value = "" });
+                                        hotelRoom.Facilities.Add(new HotelFacilities { Type = facilities.DescServ, Description = facilities.DescServ, Value = "" });
                                 }
                                 foreach (ServicioHabitacion facilities in CommonRS.Parametros.Hotel.ServiciosHabitacion.ServicioHabitacion)
                                 {
                                     if (!string.IsNullOrEmpty(facilities.Descripciones))
-                                        hoteRooml.Facilities.Add(new HotelFacilities { Type = facilities.Descripciones, Description = facilities.Descripciones, Value = "" });
+                                        hotelRoom.Facilities.Add(new HotelFacilities { Type = facilities.Descripciones, Description = facilities.Descripciones, Value = "" });
                                 }
                                 if (CommonRS.Parametros.Hotel.Direccion != null)
-                                    hoteRooml.Address = CommonRS.Parametros.Hotel.Direccion;
+                                    hotelRoom.Address = CommonRS.Parametros.Hotel.Direccion;
                                 if (!string.IsNullOrEmpty(CommonRS.Parametros.Hotel.Telefono))
-                                    hoteRooml.PhoneNo = CommonRS.Parametros.Hotel.Telefono;
+                                    hotelRoom.PhoneNo = CommonRS.Parametros.Hotel.Telefono;
                                 if (!string.IsNullOrEmpty(CommonRS.Parametros.Hotel.Mail))
-                                    hoteRooml.Email = CommonRS.Parametros.Hotel.Mail;
+                                    hotelRoom.Email = CommonRS.Parametros.Hotel.Mail;
                                 if (!string.IsNullOrEmpty(CommonRS.Parametros.Hotel.Categoria))
-                                    hoteRooml.StarRating = CommonRS.Parametros.Hotel.Categoria;
+                                    hotelRoom.StarRating = CommonRS.Parametros.Hotel.Categoria;
                                 if (!string.IsNullOrEmpty(CommonRS.Parametros.Hotel.Checkin))
-                                    hoteRooml.CheckInTime = CommonRS.Parametros.Hotel.Checkin;
+                                    hotelRoom.CheckInTime = CommonRS.Parametros.Hotel.Checkin;
                                 if (!string.IsNullOrEmpty(CommonRS.Parametros.Hotel.Checkout))
-                                    hoteRooml.CheckOutTime = CommonRS.Parametros.Hotel.Checkout;
-                                hoteRooml.GTCityId = _searchRequest.Request.HotelCity.GTCityId;
-                                hoteRooml.CountryCode = _searchRequest.Request.HotelCity.CountryCode;
+                                    hotelRoom.CheckOutTime = CommonRS.Parametros.Hotel.Checkout;
+                                hotelRoom.GTCityId = _searchRequest.Request.HotelCity.GTCityId;
+                                hotelRoom.CountryCode = _searchRequest.Request.HotelCity.CountryCode;
                                 if (!string.IsNullOrEmpty(hotel.Pob))
-                                    hoteRooml.CityName = hotel.Pob;
+                                    hotelRoom.CityName = hotel.Pob;
                             }
-                            if (hotel.Nom != null && string.IsNullOrEmpty(hoteRooml.HotelName)) hoteRooml.HotelName = hotel.Nom;
-                            HotelProperty.GetCityInfo(ref hoteRooml, _searchRequest.Request.HotelCity);
-                            hoteRooml.GTCityId = _searchRequest.Request.HotelCity.GTCityId;
-                            hoteRooml.CountryCode = _searchRequest.Request.HotelCity.CountryCode;
-                            hoteRooml.RoomTypes = GetRoomCombination(hotel, HotelList[1], ref _RoomAmenities, ref _OtherAmenities, sFilterMealType, hoteRooml.SourceId).ToArray();
+                            if (hotel.Nom != null && string.IsNullOrEmpty(hotelRoom.HotelName)) hotelRoom.HotelName = hotel.Nom;
+                            HotelProperty.GetCityInfo(ref hotelRoom, _searchRequest.Request.HotelCity);
+                            hotelRoom.GTCityId = _searchRequest.Request.HotelCity.GTCityId;
+                            hotelRoom.CountryCode = _searchRequest.Request.HotelCity.CountryCode;
+                            hotelRoom.RoomTypes = GetRoomCombination(hotel, HotelList[1], ref _RoomAmenities, ref _OtherAmenities, sFilterMealType, hotelRoom.SourceId).ToArray();
 
-                            roomRS = hoteRooml.Serialize<HotelRoomRS>();
+                            roomRS = hotelRoom.Serialize<HotelRoomRS>();
                         }
                     }
                 }
@@ -579,7 +579,7 @@ namespace HotelSources
                     foreach (Reg r in hb.Reg)
                     {
                         Reg reg = new Reg();
-                        reg.RoomNane = hb.Desc;
+                        reg.RoomName = hb.Desc;
                         reg.AdultChldCode = p.Cod;
                         reg.Lin = r.Lin;
                         reg.Esr = r.Esr;
@@ -690,11 +690,11 @@ namespace HotelSources
                 roomtype.Status = "CheckRates";
                 roomtype.CheckCNX = true;
                 roomtype.CheckRatesMandatory = false;
-                List<string> ConstantROther = new List<string>();
+                List<string> addedLins = new List<string>();
                 foreach (Reg r in list)
                 {
                     decimal price = decimal.Zero;
-                    roomtype.RoomType = roomtype.RoomType + (string.IsNullOrEmpty(roomtype.RoomType) ? "" : "^") + r.RoomNane;
+                    roomtype.RoomType = roomtype.RoomType + (string.IsNullOrEmpty(roomtype.RoomType) ? "" : "^") + r.RoomName;
                     if (!string.IsNullOrEmpty(r.Cod))
                     {
                         roomtype.BoardBasis = roomtype.BoardBasis + (string.IsNullOrEmpty(roomtype.BoardBasis) ? "" : ",") + getMealType(r.Cod);
@@ -705,10 +705,10 @@ namespace HotelSources
                         price += Convert.ToDecimal(r.Prr) / Convert.ToInt32(r.Lin[0].Split('#')[1]);
                     foreach (string lin in r.Lin)
                     {
-                        List<string> ConstantR = ConstantROther.Where(x => x == lin).ToList();
-                        if (ConstantR.Count == 0)
+                        List<string> sameLins = addedLins.Where(x => x == lin).ToList();
+                        if (sameLins.Count == 0)
                         {
-                            ConstantROther.Add(lin);
+                            addedLins.Add(lin);
                             roomtype.RoomTypeCode = roomtype.RoomTypeCode + (!string.IsNullOrEmpty(roomtype.RoomTypeCode) ? "^" : "") + lin;
                         }
                     }
@@ -851,23 +851,23 @@ namespace HotelSources
                         if (pmReservasRS != null && pmReservasRS.Parametros.PoliticaCanc.Count > 0)
                         {
                             int i = 0;
-                            foreach (PoliticaCanc cPenality in pmReservasRS.Parametros.PoliticaCanc)
+                            foreach (PoliticaCanc cPenalty in pmReservasRS.Parametros.PoliticaCanc)
                             {
                                 CancelPenaltyType cancelPenalty = new CancelPenaltyType();
 
                                 cancelPenalty.AmountPercent = new AmountPercentType();
-                                if (!string.IsNullOrEmpty(cPenality.EstComGasto) && Convert.ToDecimal((cPenality.EstComGasto).Replace(",", ".")) > 0)
+                                if (!string.IsNullOrEmpty(cPenalty.EstComGasto) && Convert.ToDecimal((cPenalty.EstComGasto).Replace(",", ".")) > 0)
                                 {
                                     cancelPenalty.AmountPercent.BasisType = AmountPercentTypeBasisType.DEFAULT;
-                                    cancelPenalty.AmountPercent.Percent = Convert.ToDecimal((cPenality.EstComGasto).Replace(",", "."));
+                                    cancelPenalty.AmountPercent.Percent = Convert.ToDecimal((cPenalty.EstComGasto).Replace(",", "."));
                                 }
-                                if (!string.IsNullOrEmpty(cPenality.NochesGasto) && Convert.ToInt32(cPenality.NochesGasto) > 0)
+                                if (!string.IsNullOrEmpty(cPenalty.NochesGasto) && Convert.ToInt32(cPenalty.NochesGasto) > 0)
                                 {
                                     cancelPenalty.AmountPercent.BasisType = AmountPercentTypeBasisType.NIGHTS;
-                                    cancelPenalty.AmountPercent.NmbrOfNights = Convert.ToInt32((cPenality.NochesGasto).Replace(",", "."));
+                                    cancelPenalty.AmountPercent.NmbrOfNights = Convert.ToInt32((cPenalty.NochesGasto).Replace(",", "."));
                                 }
-                                cancelPenalty.End = Convert.ToDateTime(cPenality.Fecha.Split('/')[0] + "/" + cPenality.Fecha.Split('/')[1] + "/" + cPenality.Fecha.Split('/')[2]);
-                                cancelPenalty.Start = Convert.ToDateTime(cPenality.Fecha.Split('/')[0] + "/" + cPenality.Fecha.Split('/')[1] + "/" + cPenality.Fecha.Split('/')[2]).AddDays(-cPenality.DiasAntelacion);
+                                cancelPenalty.End = Convert.ToDateTime(cPenalty.Fecha.Split('/')[0] + "/" + cPenalty.Fecha.Split('/')[1] + "/" + cPenalty.Fecha.Split('/')[2]);
+                                cancelPenalty.Start = Convert.ToDateTime(cPenalty.Fecha.Split('/')[0] + "/" + cPenalty.Fecha.Split('/')[1] + "/" + cPenalty.Fecha.Split('/')[2]).AddDays(-cPenalty.DiasAntelacion);
                                 cancelPenalty.Start = ((cancelPenalty.Start.AddDays(-(CheckRatesRequest.Agent.PrePaymentDeadline))) > (DateTime.Now.Date) ? (cancelPenalty.Start.AddDays(-(CheckRatesRequest.Agent.PrePaymentDeadline))) : DateTime.Now.Date);
                                 cancelPenalty.End = (string.IsNullOrEmpty(cancelPenalty.End.ToString()) ? (CheckRatesRequest.StayDateRange.Start.AddDays(-(CheckRatesRequest.Agent.PrePaymentDeadline))) : (cancelPenalty.End.Date.AddDays(-(CheckRatesRequest.Agent.PrePaymentDeadline)) < DateTime.Now.Date ? DateTime.Now.Date : (cancelPenalty.End.Date.AddDays(-(CheckRatesRequest.Agent.PrePaymentDeadline)))));
                                 if (pmReservasRS.Parametros.PoliticaCanc.Count == (i + 1))
@@ -999,7 +999,7 @@ namespace HotelSources
                     {
                         booking.SupplierRef = xroot.SelectSingleNode("parametros/localizador").InnerText + "^" + xroot.SelectSingleNode("parametros/localizador_corto").InnerText;
                         StringBuilder pHotelSearch = new StringBuilder();
-                        string cancelRQ = string.Empty;
+                        string cancelPolicyRS = string.Empty;
                         pHotelSearch.Append("<peticion>");
                         pHotelSearch.Append("<tipo>142</tipo>");
                         pHotelSearch.Append("<nombre>Servicio de gastos de cancelación de reserva confirmada</nombre>");
@@ -1009,37 +1009,37 @@ namespace HotelSources
                         pHotelSearch.Append("<idioma>2</idioma>");
                         pHotelSearch.Append("</parametros>");
                         pHotelSearch.Append("</peticion>");
-                        if (GetSupplierRS(pHotelSearch.ToString(), HotelActionURL, ref cancelRQ))
+                        if (GetSupplierRS(pHotelSearch.ToString(), HotelActionURL, ref cancelPolicyRS))
                         {
                             Audit.SaveXml("Restel/Certification/Scenario4/Request142.xml", pHotelSearch.ToString(), string.Empty);
-                            Audit.SaveXml("Restel/Certification/Scenario4/Response142.xml", cancelRQ, string.Empty);
+                            Audit.SaveXml("Restel/Certification/Scenario4/Response142.xml", cancelPolicyRS, string.Empty);
                         }
-                        XmlNode facilitieLists = xroot.SelectSingleNode("parametros/observaciones");
+                        XmlNode collect = xroot.SelectSingleNode("parametros/observaciones");
                         if (result.Parametros.Observaciones != null)
                         {
-                            if (facilitieLists != null && facilitieLists.SelectSingleNode("collects") != null)
+                            if (collect != null && collect.SelectSingleNode("collects") != null)
                             {
-                                facilitieLists = facilitieLists.SelectSingleNode("collects/collect");
-                                if (facilitieLists != null)
+                                collect = collect.SelectSingleNode("collects/collect");
+                                if (collect != null)
                                 {
                                     booking.HotelAddress = new AddressType();
-                                    if (facilitieLists.SelectSingleNode("address") != null)
+                                    if (collect.SelectSingleNode("address") != null)
                                     {
                                         booking.HotelAddress.AddressLines = new string[1];
-                                        booking.HotelAddress.AddressLines[0] = facilitieLists.SelectSingleNode("address").InnerText;
+                                        booking.HotelAddress.AddressLines[0] = collect.SelectSingleNode("address").InnerText;
                                     }
-                                    if (facilitieLists.SelectSingleNode("zip_code") != null)
-                                        booking.HotelAddress.PostalCode = facilitieLists.SelectSingleNode("zip_code").InnerText;
-                                    if (facilitieLists.SelectSingleNode("city") != null)
-                                        booking.HotelAddress.CityName = facilitieLists.SelectSingleNode("city").InnerText;
-                                    if (facilitieLists.SelectSingleNode("province") != null)
-                                        booking.HotelAddress.Province = facilitieLists.SelectSingleNode("province").InnerText;
-                                    if (facilitieLists.SelectSingleNode("country") != null)
-                                        booking.HotelAddress.Country = facilitieLists.SelectSingleNode("country").InnerText;
-                                    if (facilitieLists.SelectSingleNode("phone") != null)
-                                        booking.PhoneNo = facilitieLists.SelectSingleNode("phone").InnerText;
-                                    if (facilitieLists.SelectSingleNode("hours") != null)
-                                        booking.Timings = facilitieLists.SelectSingleNode("hours").InnerText;
+                                    if (collect.SelectSingleNode("zip_code") != null)
+                                        booking.HotelAddress.PostalCode = collect.SelectSingleNode("zip_code").InnerText;
+                                    if (collect.SelectSingleNode("city") != null)
+                                        booking.HotelAddress.CityName = collect.SelectSingleNode("city").InnerText;
+                                    if (collect.SelectSingleNode("province") != null)
+                                        booking.HotelAddress.Province = collect.SelectSingleNode("province").InnerText;
+                                    if (collect.SelectSingleNode("country") != null)
+                                        booking.HotelAddress.Country = collect.SelectSingleNode("country").InnerText;
+                                    if (collect.SelectSingleNode("phone") != null)
+                                        booking.PhoneNo = collect.SelectSingleNode("phone").InnerText;
+                                    if (collect.SelectSingleNode("hours") != null)
+                                        booking.Timings = collect.SelectSingleNode("hours").InnerText;
                                 }
                             }
                         }
@@ -1197,15 +1197,15 @@ namespace HotelSources
                             doc.XmlResolver = null;
                             doc.LoadXml(cancelHotelRS);
                             HotelCancelRQRS cancelResponse = new HotelCancelRQRS();
-                            XmlNode facilitieLists = doc.SelectSingleNode("respuesta");
-                            if (facilitieLists != null)
+                            XmlNode xroot = doc.SelectSingleNode("respuesta");
+                            if (xroot != null)
                             {
-                                if (facilitieLists.SelectSingleNode("parametros/localizador_baja") != null && facilitieLists.SelectSingleNode("parametros/localizador_baja").InnerText.Contains("Su reserva ha sido anulada"))
+                                if (xroot.SelectSingleNode("parametros/localizador_baja") != null && xroot.SelectSingleNode("parametros/localizador_baja").InnerText.Contains("Su reserva ha sido anulada"))
                                 {
-                                    cancelResponse.CancelId = facilitieLists.SelectSingleNode("parametros/localizador").InnerText;
+                                    cancelResponse.CancelId = xroot.SelectSingleNode("parametros/localizador").InnerText;
                                     cancelResponse.CancelStatus = HotelBookingStatus.Success;
                                 }
-                                else if (facilitieLists.SelectSingleNode("parametros/localizador_baja") != null && facilitieLists.SelectSingleNode("parametros/localizador_baja").InnerText.Contains("Error"))
+                                else if (xroot.SelectSingleNode("parametros/localizador_baja") != null && xroot.SelectSingleNode("parametros/localizador_baja").InnerText.Contains("Error"))
                                     cancelResponse.CancelStatus = HotelBookingStatus.Fail;
                             }
                             cancelHotel = cancelResponse.Serialize<HotelCancelRQRS>();
@@ -1230,9 +1230,9 @@ namespace HotelSources
             try
             {
                 pRequest="xml="+HttpUtility.UrlEncode(pRequest);
-                string myURLEnCode = "codigousu=" + _userName + "&clausu=" + _password + "&afiliacio=" + _Branch.Split('^')[0] + "&secacc=" + _Branch.Split('^')[1];
+                string credentials = "codigousu=" + _userName + "&clausu=" + _password + "&afiliacio=" + _Branch.Split('^')[0] + "&secacc=" + _Branch.Split('^')[1];
                 HttpWebRequest myReq = (HttpWebRequest)WebRequest.Create(HotelActionURL);
-                byte[] paramBytes = Encoding.ASCII.GetBytes(myURLEnCode + "&" + pRequest);
+                byte[] paramBytes = Encoding.ASCII.GetBytes(credentials + "&" + pRequest);
                 myReq.Method = "POST";
                 myReq.ContentType = "application/x-www-form-urlencoded";
                 myReq.ContentLength = paramBytes.Length;

@@ -19,8 +19,8 @@ namespace HotelSources
     [XmlRoot(ElementName = "reg")]
     public class Reg
     {
-        [XmlElement(ElementName = "RoomNane")]
-        public string RoomNane { get; set; }
+        [XmlElement(ElementName = "RoomName")]
+        public string RoomName { get; set; }
         [XmlElement(ElementName = "AdultChldCode")]
         public string AdultChldCode { get; set; }
         /// <summary>
