@@ -1075,9 +1075,9 @@ namespace HotelSources
             {
                 ConversionRate = BookRequest.CurrencyConversion.Where(x => x.FromCurrency == "GBP").FirstOrDefault().CurrentConversionFactor;
             }
-            XmlDocument preBookingRQ = new XmlDocument();
-            preBookingRQ.XmlResolver = null;
-            preBookingRQ.LoadXml(Audit.FetchHotelXml("Restel/Booking/CheckRates_RS_" + traceid,""));
+            XmlDocument checkRatesRS = new XmlDocument();
+            checkRatesRS.XmlResolver = null;
+            checkRatesRS.LoadXml(Audit.FetchHotelXml("Restel/Booking/CheckRates_RS_" + traceid,""));
             StringBuilder pHotelSearch = new StringBuilder();
             pHotelSearch.Append("<peticion>");
             pHotelSearch.Append("<tipo>202</tipo>");
@@ -1132,21 +1132,21 @@ namespace HotelSources
             pHotelSearch.Append("</paxes>");
             pHotelSearch.Append("</parametros>");
             pHotelSearch.Append("</peticion>");
-            string rQPMReservas = string.Empty;
+            string preBookRS = string.Empty;
             string confirmRQ = string.Empty;
-            if (GetSupplierRS(pHotelSearch.ToString(), HotelActionURL, ref rQPMReservas))
+            if (GetSupplierRS(pHotelSearch.ToString(), HotelActionURL, ref preBookRS))
             {
                 Audit.SaveXml("Restel/Booking/PreBook_RQ_" + traceid, pHotelSearch.ToString(), string.Empty);
-                Audit.SaveXml("Restel/Booking/PreBook_RS_" + traceid, rQPMReservas, string.Empty);
+                Audit.SaveXml("Restel/Booking/PreBook_RS_" + traceid, preBookRS, string.Empty);
                 SerializeDeserialize<Respuesta> sd = new SerializeDeserialize<Respuesta>();
-                Respuesta rQPMReservasXML = sd.DeserializeData(rQPMReservas.Replace("<?xml version=\"1.0\"?>", ""));
+                Respuesta preBookResult = sd.DeserializeData(preBookRS.Replace("<?xml version=\"1.0\"?>", ""));
                 string strHotelRooms = Audit.FetchHotelXml("Rooms/ParseRS_" + traceid + "_" + HotelSource.Rest.ToString(), "");
                 HotelRoomRS hotelRoom = strHotelRooms.Deserialize<HotelRoomRS>();
                 for (int r = 0; r < hotelRoom.RoomTypes.Count(); r++)
                 {
                     if (BookRequest.Accommodation.RoomTypeCode == hotelRoom.RoomTypes[r].RoomTypeCode)
                     {
-                        if (Math.Round(hotelRoom.RoomTypes[r].TotalPrice) == Math.Round(Convert.ToDecimal(rQPMReservasXML.Parametros.ImporteTotalReserva) * ConversionRate))
+                        if (Math.Round(hotelRoom.RoomTypes[r].TotalPrice) == Math.Round(Convert.ToDecimal(preBookResult.Parametros.ImporteTotalReserva) * ConversionRate))
                         {
                             pHotelSearch.Clear();
                             pHotelSearch.Append("<peticion>");
@@ -1154,7 +1154,7 @@ namespace HotelSources
                             pHotelSearch.Append("<agencia>Agencia prueba</agencia>");
                             pHotelSearch.Append("<tipo>3</tipo>");
                             pHotelSearch.Append("<parametros>");
-                            pHotelSearch.Append("<localizador>" + rQPMReservasXML.Parametros.NLocalizador + "</localizador>");
+                            pHotelSearch.Append("<localizador>" + preBookResult.Parametros.NLocalizador + "</localizador>");
                             pHotelSearch.Append("<accion>AE</accion>");
                             pHotelSearch.Append("</parametros>");
                             pHotelSearch.Append("</peticion>");
@@ -1225,7 +1225,7 @@ namespace HotelSources
             }
             return cancelHotel;
         }
-        bool GetSupplierRS(string pRequest, string HotelActionURL, ref string pSearchRS)
+        bool GetSupplierRS(string pRequest, string HotelActionURL, ref string pResponse)
         {
             try
             {
@@ -1241,15 +1241,15 @@ namespace HotelSources
                 newStream.Close();
                 HttpWebResponse response = (HttpWebResponse)myReq.GetResponse();
                 StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("ISO-8859-1"));
-                pSearchRS = reader.ReadToEnd().Replace("<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?>", "").Replace("<!DOCTYPE respuesta SYSTEM \"http://xml.hotelresb2b.com/xml/dtd/res_disponibilidad_110.dtd\">", "");
+                pResponse = reader.ReadToEnd().Replace("<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?>", "").Replace("<!DOCTYPE respuesta SYSTEM \"http://xml.hotelresb2b.com/xml/dtd/res_disponibilidad_110.dtd\">", "");
                 reader.Close();
                 response.Close();
-                if (pSearchRS.Contains("Check-in date cannot be earlier than the current date."))
+                if (pResponse.Contains("Check-in date cannot be earlier than the current date."))
                     return false;
             }
             catch (Exception ex)
             {
-                pSearchRS = Core.Audit.SerializeError(ex.Message, traceid);
+                pResponse = Core.Audit.SerializeError(ex.Message, traceid);
                 return false;
             }
             return true;
